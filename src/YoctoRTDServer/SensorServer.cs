@@ -141,16 +141,15 @@ namespace YoctoRTDServer
             {
                 // Get the first sensor available
                 YSensor sensor = YSensor.FirstSensor();
-                // The "any" path only logs the sensor found and never registers a callback, so the
-                // cell shows the status text instead of a live value.
                 if (sensor == null)
                 {
                     log("No device found, check USB cable");
                     return _status;
                 }
                 log("Using " + sensor.get_hardwareId());
+                // then connect to it as to a sensor named by the worksheet
+                identifier = sensor.get_hardwareId();
             }
-            else
             {
                 // Retrieve a specific sensor
                 log("Connecting to [" + identifier + "]");
