@@ -121,7 +121,7 @@ namespace YoctoRTDServer.Tests
         [Fact]
         public void SensorValueErrorsShowTheStatus()
         {
-            Assert.Equal("Sensor pump is not online, check USB cable", YoctoSensorFunctions.YSensorValue("pump"));
+            Assert.Equal("Sensor nowhere is not online, check USB cable", YoctoSensorFunctions.YSensorValue("nowhere"));
 
             XlCall.CloseRtdServers();
             File.WriteAllLines(_devices, new[] { "relay RLY01-33333.relay1 pump A" });
