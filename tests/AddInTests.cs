@@ -175,6 +175,61 @@ namespace YoctoRTDServer.Tests
             Assert.Equal("invalid new position", YoctoSensorFunctions.YServoPosition("arm", "left"));
         }
 
+        class NotifyIgnored : ExcelDna.Integration.Rtd.IRTDUpdateEvent
+        {
+            public void UpdateNotify()
+            {
+            }
+        }
+
+        /// <summary>
+        /// Excel refreshes on its own thread while the server's timer thread takes new values and
+        /// logs modules that come and go: no refresh may fail on that.
+        /// </summary>
+        [Fact]
+        public void RefreshDataWhileModulesComeAndGo()
+        {
+            SensorServer server = new SensorServer();
+            server.ServerStart(new NotifyIgnored());
+            bool getNewValues = true;
+            Array strings = new[] { "NOW", "roomTemp" };
+            server.ConnectData(0, ref strings, ref getNewValues);
+            strings = new[] { "NOW", "lastmessage" };
+            server.ConnectData(1, ref strings, ref getNewValues);
+            bool stop = false;
+            Thread modules = new Thread(() =>
+            {
+                for (int i = 0; !stop; i++)
+                {
+                    try
+                    {
+                        // the sensor's value changes and the relay's module is plugged or unplugged
+                        File.WriteAllLines(_devices, new[] { "sensor TMP01-11111.temperature roomTemp " + i, i % 2 == 0 ? "relay RLY01-33333.relay1 pump A" : "" });
+                    }
+                    catch (IOException)
+                    {
+                        // the API is reading the file
+                    }
+                    Thread.Sleep(3);
+                }
+            });
+            modules.Start();
+            try
+            {
+                int count = 0;
+                for (DateTime end = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < end;)
+                {
+                    server.RefreshData(ref count);
+                }
+            }
+            finally
+            {
+                stop = true;
+                modules.Join();
+                server.ServerTerminate();
+            }
+        }
+
         [Fact]
         public void ActuatorsNotPluggedInAreNotConnected()
         {

@@ -25,8 +25,8 @@ namespace YoctoRTDServer
         /// </summary>
         bool _notifyUpdates = false;
         /// <summary>
-        /// True while RefreshData builds its result; callbacks drop values that arrive in that
-        /// window.
+        /// True while RefreshData builds its result; a callback that finds it set drops its value,
+        /// one that waited on the server's lock keeps it for the next refresh.
         /// </summary>
         bool _freezeUpdates = false;
         // some topics to provide timestamp and internal guidance messages
@@ -93,9 +93,13 @@ namespace YoctoRTDServer
             if (_timer != null)
             {
                 System.Console.Beep();
-                // Stops the timer before the hub is released so HandleEvents is not started
-                // against a freed API.
-                _timer.Change(-1, -1);
+                // Disposes the timer and waits for a HandleEvents call still running, so none
+                // runs against a freed API.
+                using (ManualResetEvent stopped = new ManualResetEvent(false))
+                {
+                    _timer.Dispose(stopped);
+                    stopped.WaitOne();
+                }
                 _timer = null;
                 _notifyUpdates = false;
                 YAPI.UnregisterHub("usb");
@@ -160,8 +164,12 @@ namespace YoctoRTDServer
                     // no other way to reach them.
                     sensor.set_userData(new Object[] { this, topicId });
                     sensor.registerValueCallback(sensorValueChangeCallBack);
-                    // _topics will be used to collect values later
-                    _topics.Add(topicId, "");
+                    // _topics will be used to collect values later; the value callbacks write it
+                    // on the timer thread, so it is only touched under the server's lock.
+                    lock (this)
+                    {
+                        _topics.Add(topicId, "");
+                    }
                     // Get initial value
                     if (sensor.isOnline())
                     {
@@ -181,7 +189,10 @@ namespace YoctoRTDServer
                         button.set_userData(new Object[] { this, topicId });
                         button.registerValueCallback(anbuttonValueChangeCallBack);
                         // _topics will be used to collect values later
-                        _topics.Add(topicId, "");
+                        lock (this)
+                        {
+                            _topics.Add(topicId, "");
+                        }
                         // Get initial value
                         if (button.isOnline())
                         {
@@ -217,7 +228,10 @@ namespace YoctoRTDServer
             }
             else
             {
-                _topics.Remove(topicId);
+                lock (this)
+                {
+                    _topics.Remove(topicId);
+                }
             }
         }
 
@@ -228,78 +242,86 @@ namespace YoctoRTDServer
         public Array RefreshData(ref int topicCount)
         {
             _freezeUpdates = true;
-            // we need to prepare a two dimensional array
-            // eith the change topics and updated values
-            topicCount = 0;
-            foreach (String val in _topics.Values)
+            // The value callbacks write _topics on the timer thread: holding the server's lock
+            // keeps the count, the array and the clearing below on one state of the table.
+            lock (this)
             {
-                if (val != "")
+                // we need to prepare a two dimensional array
+                // eith the change topics and updated values
+                topicCount = 0;
+                foreach (String val in _topics.Values)
+                {
+                    if (val != "")
+                    {
+                        topicCount++;
+                    }
+                }
+                if (_timestampTopic != -1)
                 {
                     topicCount++;
                 }
-            }
-            if (_timestampTopic != -1)
-            {
-                topicCount++;
-            }
-            if (_lastmessageTopic != -1 && _statusChanged)
-            {
-                topicCount++;
-            }
-            // topicCount must match exactly the entries filled below, or trailing slots stay null.
-            object[,] arguments = new object[2, topicCount];
-            int index = 0;
-            double dubValue = 0;
-            // for each topic with a change, add the value in the array
-            foreach (KeyValuePair<int, string> kvp in _topics)
-            {
-                if (kvp.Value != "")
+                // Read once, as log() may set _statusChanged on the timer thread between the count
+                // and the fill below.
+                bool statusChanged = _lastmessageTopic != -1 && _statusChanged;
+                if (statusChanged)
                 {
-                    arguments[0, index] = kvp.Key;
-                    // Invariant-culture parsing keeps a "." decimal separator from the library
-                    // regardless of the Excel locale; text that does not parse is passed through
-                    // as a string.
-                    if (double.TryParse(kvp.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dubValue))
+                    topicCount++;
+                }
+                // topicCount must match exactly the entries filled below, or trailing slots stay null.
+                object[,] arguments = new object[2, topicCount];
+                int index = 0;
+                double dubValue = 0;
+                // for each topic with a change, add the value in the array
+                foreach (KeyValuePair<int, string> kvp in _topics)
+                {
+                    if (kvp.Value != "")
                     {
-                        arguments[1, index] = dubValue;
+                        arguments[0, index] = kvp.Key;
+                        // Invariant-culture parsing keeps a "." decimal separator from the library
+                        // regardless of the Excel locale; text that does not parse is passed through
+                        // as a string.
+                        if (double.TryParse(kvp.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dubValue))
+                        {
+                            arguments[1, index] = dubValue;
+                        }
+                        else
+                        {
+                            arguments[1, index] = kvp.Value;
+                        }
+                        index++;
                     }
-                    else
-                    {
-                        arguments[1, index] = kvp.Value;
-                    }
+                }
+                // clear all value to notify only for sensors and not timestamp
+                foreach (int key in new List<int>(_topics.Keys))
+                {
+                    // Keys are copied into a list because assigning through the indexer while
+                    // enumerating Keys would throw.
+                    _topics[key] = "";
+                }
+                // add timestamp update if needed
+                if (_timestampTopic != -1)
+                {
+                    arguments[0, index] = _timestampTopic;
+                    // The timestamp is sent on every refresh, so its cell refreshes even when no
+                    // sensor changed.
+                    arguments[1, index] = YAPI.GetTickCount() / 1000.0;
                     index++;
                 }
+                // add log message if needed
+                if (statusChanged)
+                {
+                    _statusChanged = false;
+                    arguments[0, index] = _lastmessageTopic;
+                    arguments[1, index] = _status;
+                    index++;
+                }
+                // return the results array and allow notification again
+                _freezeUpdates = false;
+                // Re-arms notification only after the array is built, so updates arriving meanwhile
+                // wait for the next cycle.
+                _notifyUpdates = true;
+                return arguments;
             }
-            // clear all value to notify only for sensors and not timestamp
-            foreach (int key in new List<int>(_topics.Keys))
-            {
-                // Keys are copied into a list because assigning through the indexer while
-                // enumerating Keys would throw.
-                _topics[key] = "";
-            }
-            // add timestamp update if needed
-            if (_timestampTopic != -1)
-            {
-                arguments[0, index] = _timestampTopic;
-                // The timestamp is sent on every refresh, so its cell refreshes even when no
-                // sensor changed.
-                arguments[1, index] = YAPI.GetTickCount() / 1000.0;
-                index++;
-            }
-            // add log message if needed
-            if (_lastmessageTopic != -1 && _statusChanged)
-            {
-                _statusChanged = false;
-                arguments[0, index] = _lastmessageTopic;
-                arguments[1, index] = _status;
-                index++;
-            }
-            // return the results array and allow notification again
-            _freezeUpdates = false;
-            // Re-arms notification only after the array is built, so updates arriving meanwhile
-            // wait for the next cycle.
-            _notifyUpdates = true;
-            return arguments;
         }
 
         // Static to avoid memory trashing...
@@ -310,17 +332,20 @@ namespace YoctoRTDServer
             // The casts rely on userData having been set in ConnectData as {server, topic id}.
             SensorServer srv = (SensorServer)info[0];
             Int32 topicId = (Int32)info[1];
-            // consider the update only if the topic is still connected
-            if (srv._topics.ContainsKey(topicId) && !srv._freezeUpdates)
+            lock (srv)
             {
-                // Only the latest value is kept between refreshes; intermediate readings are
-                // overwritten.
-                srv._topics[topicId] = value;
-                // notify only once to avoid queuing up multiple callback attempts that will kill Excel ...
-                if (srv._notifyUpdates)
+                // consider the update only if the topic is still connected
+                if (srv._topics.ContainsKey(topicId) && !srv._freezeUpdates)
                 {
-                    srv._notifyUpdates = false;
-                    srv._callback.UpdateNotify();
+                    // Only the latest value is kept between refreshes; intermediate readings are
+                    // overwritten.
+                    srv._topics[topicId] = value;
+                    // notify only once to avoid queuing up multiple callback attempts that will kill Excel ...
+                    if (srv._notifyUpdates)
+                    {
+                        srv._notifyUpdates = false;
+                        srv._callback.UpdateNotify();
+                    }
                 }
             }
         }
@@ -335,15 +360,18 @@ namespace YoctoRTDServer
             Object[] info = (Object[])fct.get_userData();
             SensorServer srv = (SensorServer)info[0];
             Int32 topicId = (Int32)info[1];
-            // consider the update only if the topic is still connected
-            if (srv._topics.ContainsKey(topicId) && !srv._freezeUpdates)
+            lock (srv)
             {
-                srv._topics[topicId] = value;
-                // notify only once to avoid queuing up multiple callback attempts that will kill Excel ...
-                if (srv._notifyUpdates)
+                // consider the update only if the topic is still connected
+                if (srv._topics.ContainsKey(topicId) && !srv._freezeUpdates)
                 {
-                    srv._notifyUpdates = false;
-                    srv._callback.UpdateNotify();
+                    srv._topics[topicId] = value;
+                    // notify only once to avoid queuing up multiple callback attempts that will kill Excel ...
+                    if (srv._notifyUpdates)
+                    {
+                        srv._notifyUpdates = false;
+                        srv._callback.UpdateNotify();
+                    }
                 }
             }
         }
